@@ -168,9 +168,9 @@ namespace LyricBounce.Local
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-      // Closing from the title bar only hides the window. Only Exit sets allowExit, so only then
-      // is the close allowed and the refresh timer stopped.
-      if (!allowExit)
+      // Closing from the title bar only hides the window. A close from Exit, which sets allowExit,
+      // or one the user did not start, such as logoff or shutdown, is allowed and stops the timer.
+      if (!allowExit && e.CloseReason == CloseReason.UserClosing)
       {
         e.Cancel = true;
         Hide();

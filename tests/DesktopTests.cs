@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -38,6 +39,11 @@ namespace LyricBounce.Local.Tests
       form.Close();
       Assert.False(form.Visible);
       Assert.False(form.IsDisposed);
+      // Logoff and shutdown are not refused.
+      var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+      typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)
+        .Invoke(form, new object[] { shutdown });
+      Assert.False(shutdown.Cancel);
       form.Exit();
       Assert.True(form.IsDisposed);
     }
