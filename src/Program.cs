@@ -15,8 +15,7 @@ namespace LyricBounce.Local
       // nothing.
       if (args.Length != 0 && args[0] == "--apply-update")
       {
-        int pid;
-        if (args.Length == 4 && int.TryParse(args[1], out pid))
+        if (args.Length == 4 && int.TryParse(args[1], out int pid))
           UpdateService.ApplyUpdate(pid, args[2], args[3]);
         return;
       }
